@@ -304,18 +304,14 @@ namespace NexusM.Services
         private static async Task<(int bytesRead, IPEndPoint? remote)> ReceiveFromAsync(
             Socket socket, byte[] buffer, CancellationToken ct)
         {
-            // The blocking ReceiveFrom runs on a pool thread; any socket error becomes (-1, null)
-            // instead of an exception.
-            return await Task.Run(() =>
+            // The receive ends when the token is cancelled, so shutdown reaches the byebye; any
+            // socket error becomes (-1, null) instead of an exception.
+            try
             {
-                try
-                {
-                    EndPoint remote2 = new IPEndPoint(IPAddress.Any, 0);
-                    int bytesRead = socket.ReceiveFrom(buffer, ref remote2);
-                    return (bytesRead, remote2 as IPEndPoint);
-                }
-                catch { return (-1, (IPEndPoint?)null); }
-            }, ct);
+                var received = await socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), ct);
+                return (received.ReceivedBytes, received.RemoteEndPoint as IPEndPoint);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException) { return (-1, (IPEndPoint?)null); }
         }
     }
 }
