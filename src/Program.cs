@@ -5,6 +5,7 @@ using Serilog;
 
 Log.Logger = new LoggerConfiguration()
     .MinimumLevel.Override("Microsoft.EntityFrameworkCore", Serilog.Events.LogEventLevel.Warning)
+    .MinimumLevel.Override("Microsoft.AspNetCore", Serilog.Events.LogEventLevel.Warning)
     .WriteTo.Console().CreateLogger();
 
 var exeDir = AppContext.BaseDirectory;
@@ -21,6 +22,7 @@ builder.Services.AddDbContext<MusicDbContext>(o => o.UseSqlite($"Data Source={Pa
 builder.Services.AddDbContext<VideosDbContext>(o => o.UseSqlite($"Data Source={Path.Combine(dataDir, "videos.db")}"));
 builder.Services.AddDbContext<EBooksDbContext>(o => o.UseSqlite($"Data Source={Path.Combine(dataDir, "ebooks.db")}"));
 
+builder.Services.AddControllers();
 builder.Services.AddSingleton(configService);
 builder.Services.AddSingleton<FFmpegService>();
 builder.Services.AddSingleton<LibraryScannerService>();
@@ -59,6 +61,7 @@ using (var scope = app.Services.CreateScope())
     scope.ServiceProvider.GetRequiredService<EBooksDbContext>().Database.EnsureCreated();
 }
 
+app.MapControllers();
 app.Run();
 
 public partial class Program { }
