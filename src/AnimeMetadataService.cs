@@ -12,11 +12,12 @@ namespace NexusM.Services
     /// </summary>
     public class AnimeMetadataService
     {
+        private readonly ConfigService _config;
         private readonly ILogger<AnimeMetadataService> _logger;
         private readonly SemaphoreSlim _rateLimiter = new(1, 1);
         private DateTime _lastRequestTime = DateTime.MinValue;
         private const int RateLimitMs = 350;
-        private const string BaseUrl = "https://api.jikan.moe/v4";
+        private string BaseUrl => _config.Config.Metadata.JikanApiUrl;
         private const string CacheDir = "videometa";
 
         // Series-level cache (Anime Title → AnimeMetadataResult).
@@ -24,8 +25,9 @@ namespace NexusM.Services
         private readonly Dictionary<string, AnimeMetadataResult> _seriesCache
             = new(StringComparer.OrdinalIgnoreCase);
 
-        public AnimeMetadataService(ILogger<AnimeMetadataService> logger)
+        public AnimeMetadataService(ConfigService config, ILogger<AnimeMetadataService> logger)
         {
+            _config = config;
             _logger = logger;
         }
 

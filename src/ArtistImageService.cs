@@ -16,6 +16,7 @@ public class ArtistImageService
 {
     private readonly HttpClient                         _http;
     private readonly IServiceScopeFactory               _scopeFactory;
+    private readonly ConfigService                      _config;
     private readonly ILogger<ArtistImageService>        _logger;
     private readonly string                             _singersDir;
 
@@ -30,9 +31,11 @@ public class ArtistImageService
 
     public ArtistImageService(
         IServiceScopeFactory            scopeFactory,
+        ConfigService                   config,
         ILogger<ArtistImageService>     logger)
     {
         _scopeFactory = scopeFactory;
+        _config       = config;
         _logger       = logger;
         // Portraits live under the program's base directory, not the working directory.
         _singersDir   = Path.Combine(AppContext.BaseDirectory, "assets", "singers");
@@ -67,7 +70,7 @@ public class ArtistImageService
         try
         {
             // ── Step 1: Search Deezer for the artist ─────────────────────────
-            var searchUrl = $"https://api.deezer.com/search/artist?q={Uri.EscapeDataString(artistName)}&limit=1";
+            var searchUrl = $"{_config.Config.Metadata.DeezerApiUrl}/search/artist?q={Uri.EscapeDataString(artistName)}&limit=1";
 
             string json;
             // Any failure, including the 10s timeout, is logged only at debug level and yields

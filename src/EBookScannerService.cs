@@ -701,7 +701,7 @@ namespace NexusM.Services
 
                 var searchTitle = Uri.EscapeDataString(title);
                 var searchJson = await _httpClient.GetStringAsync(
-                    $"https://openlibrary.org/search.json?title={searchTitle}&limit=1&fields=subject_facet");
+                    $"{_configService.Config.Metadata.OpenLibraryUrl}/search.json?title={searchTitle}&limit=1&fields=subject_facet");
 
                 using var searchDoc = JsonDocument.Parse(searchJson);
                 // GetProperty throws if "docs" is absent. That exception reaches the catch in

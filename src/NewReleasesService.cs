@@ -7,7 +7,7 @@ public class NewReleasesService
     private readonly ConfigService _config;
     private readonly HttpClient _http;
     private readonly ILogger<NewReleasesService> _logger;
-    private const string TmdbBase = "https://api.themoviedb.org/3";
+    private string TmdbBase => _config.Config.Metadata.TmdbApiUrl;
     private const string TmdbImageBase = "https://image.tmdb.org/t/p/w342";
     private readonly Dictionary<string, (object result, DateTime expires)> _cache = new();
     private readonly SemaphoreSlim _cacheLock = new(1, 1);

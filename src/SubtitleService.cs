@@ -146,7 +146,7 @@ namespace NexusM.Services
                 return _osToken;
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Post, "https://api.opensubtitles.com/api/v1/login");
+                using var req = new HttpRequestMessage(HttpMethod.Post, $"{cfg.OpenSubtitlesApiUrl}/login");
                 req.Headers.Add("Api-Key", cfg.OpenSubtitlesApiKey);
                 req.Content = JsonContent.Create(new { username = cfg.OpenSubtitlesUsername, password = cfg.OpenSubtitlesPassword });
                 var resp = await _http.SendAsync(req);
@@ -193,7 +193,7 @@ namespace NexusM.Services
                 queryParams.Add($"imdb_id={idDigits}");
             }
 
-            var url = $"https://api.opensubtitles.com/api/v1/subtitles?{string.Join("&", queryParams)}";
+            var url = $"{cfg.OpenSubtitlesApiUrl}/subtitles?{string.Join("&", queryParams)}";
 
             using var req = new HttpRequestMessage(HttpMethod.Get, url);
             req.Headers.Add("Api-Key", cfg.OpenSubtitlesApiKey);
@@ -256,7 +256,7 @@ namespace NexusM.Services
                 return null;
             }
 
-            using var req = new HttpRequestMessage(HttpMethod.Post, "https://api.opensubtitles.com/api/v1/download");
+            using var req = new HttpRequestMessage(HttpMethod.Post, $"{cfg.OpenSubtitlesApiUrl}/download");
             req.Headers.Add("Api-Key", cfg.OpenSubtitlesApiKey);
             if (token != null)
                 req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
@@ -330,10 +330,10 @@ namespace NexusM.Services
                 if (episode.HasValue) queryParams.Add($"episode_number={episode}");
             }
 
-            var url = $"https://api.subdl.com/api/v1/subtitles?{string.Join("&", queryParams)}";
+            var url = $"{cfg.SubDlApiUrl}/subtitles?{string.Join("&", queryParams)}";
             // The api_key entry is skipped so the key never reaches the log; this only holds while
             // api_key stays the first item added to queryParams.
-            var logUrl = $"https://api.subdl.com/api/v1/subtitles?{string.Join("&", queryParams.Skip(1))}";
+            var logUrl = $"{cfg.SubDlApiUrl}/subtitles?{string.Join("&", queryParams.Skip(1))}";
             _logger.LogDebug("SubDL request: {Url}", logUrl);
             var response = await _http.GetAsync(url);
             // The body is read before the status check so that it can be included in the warning
@@ -422,19 +422,18 @@ namespace NexusM.Services
         {
             // file_url is relative: "/subtitle/123-456.zip"   → prepend base
             // If it already starts with "http" (legacy sessions), use as-is
-            const string subDlHost = "dl.subdl.com";
+            var subDlDownload = new Uri(_config.Config.Subtitles.SubDlDownloadUrl);
             var candidate = fileUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                 ? fileUrl
-                : "https://" + subDlHost + fileUrl;
+                : subDlDownload.AbsoluteUri.TrimEnd('/') + fileUrl;
 
-            // Only absolute http or https URLs on the SubDL download host, on the default port and
-            // without user info, are fetched; any other value from the caller returns null before
-            // a request is sent.
+            // Only absolute http or https URLs on the configured SubDL download address (its host,
+            // its port where not the default, and its user info, normally none) are fetched; any
+            // other value from the caller returns null before a request is sent.
             if (!Uri.TryCreate(candidate, UriKind.Absolute, out var fullUri) ||
                 (fullUri.Scheme != Uri.UriSchemeHttps && fullUri.Scheme != Uri.UriSchemeHttp) ||
-                !string.Equals(fullUri.Host, subDlHost, StringComparison.OrdinalIgnoreCase) ||
-                !string.IsNullOrEmpty(fullUri.UserInfo) ||
-                !fullUri.IsDefaultPort)
+                !string.Equals(fullUri.Authority, subDlDownload.Authority, StringComparison.OrdinalIgnoreCase) ||
+                fullUri.UserInfo != subDlDownload.UserInfo)
             {
                 _logger.LogWarning("Invalid SubDL file url: {FileId}", fileUrl);
                 return null;

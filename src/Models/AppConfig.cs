@@ -63,6 +63,10 @@ public class MetadataConfig
 {
     public bool FetchOnScan { get; set; } = true;
     public string TmdbApiKey { get; set; } = "";
+    public string TmdbApiUrl { get; set; } = "https://api.themoviedb.org/3";
+    public string JikanApiUrl { get; set; } = "https://api.jikan.moe/v4";
+    public string DeezerApiUrl { get; set; } = "https://api.deezer.com";
+    public string OpenLibraryUrl { get; set; } = "https://openlibrary.org";
 }
 
 public class SubtitlesConfig
@@ -71,6 +75,9 @@ public class SubtitlesConfig
     public string OpenSubtitlesUsername { get; set; } = "";
     public string OpenSubtitlesPassword { get; set; } = "";
     public string SubDlApiKey { get; set; } = "";
+    public string OpenSubtitlesApiUrl { get; set; } = "https://api.opensubtitles.com/api/v1";
+    public string SubDlApiUrl { get; set; } = "https://api.subdl.com/api/v1";
+    public string SubDlDownloadUrl { get; set; } = "https://dl.subdl.com";
 }
 
 public class DlnaConfig

@@ -130,12 +130,13 @@ public class LibraryTests
     internal static async Task<JsonElement> Scan(WebApplicationFactory<Program> host, string library)
     {
         var client = host.CreateClient();
+        var before = (await client.GetFromJsonAsync<JsonElement>($"/api/admin/scan/{library}")).GetProperty("startTime").ToString();
         Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsync($"/api/admin/scan/{library}", null)).StatusCode);
         JsonElement progress = default;
         Assert.True(await TestHost.WaitFor(() =>
         {
             progress = client.GetFromJsonAsync<JsonElement>($"/api/admin/scan/{library}").Result;
-            return progress.GetProperty("status").GetString() == "completed";
+            return progress.GetProperty("startTime").ToString() != before && progress.GetProperty("status").GetString() == "completed";
         }, 60));
         return progress;
     }
@@ -173,7 +174,7 @@ public class LibraryTests
         }
     }
 
-    private static void WritePdf(string path, string title, string author)
+    internal static void WritePdf(string path, string title, string author)
     {
         var doc = new PdfDocument();
         doc.Info.Title = title;

@@ -42,6 +42,7 @@ public class ServerTests
         using var host = TestHost.Start("[Server]\nServerPort = 8390");
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var server = new IPEndPoint(IPAddress.Loopback, 8180);
+        Assert.True(await TestHost.UdpPortBound(8180));
 
         await udp.SendAsync(Encoding.UTF8.GetBytes("NexusM-Hello"), server);
         Assert.Null(await ReceiveAsync(udp, 1000));
@@ -58,11 +59,12 @@ public class ServerTests
         using var host = TestHost.Start("[Server]\nServerPort = 8390\n[Dlna]\nEnabled = true");
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var ssdp = new IPEndPoint(IPAddress.Loopback, 1900);
+        Assert.True(await TestHost.UdpPortBound(1900));
 
         await udp.SendAsync(Encoding.UTF8.GetBytes("M-SEARCH * HTTP/1.1\r\nMAN: \"ssdp:discover\"\r\n\r\n"), ssdp);
         await udp.SendAsync(Encoding.UTF8.GetBytes("M-SEARCH * HTTP/1.1\r\nMAN: \"ssdp:discover\"\r\nST: upnp:rootdevice\r\n\r\n"), ssdp);
 
-        var reply = await ReceiveAsync(udp, 10000);
+        var reply = await ReceiveAsync(udp, 5000);
         Assert.NotNull(reply);
         Assert.Contains("\r\nST: upnp:rootdevice\r\n", reply);
         Assert.Contains($"\r\nUSN: uuid:{DlnaService.Udn}::upnp:rootdevice\r\n", reply);

@@ -34,6 +34,10 @@ public static class TestHost
         return dir;
     }
 
+    /// <summary>Waits until a socket of this network namespace is bound to the UDP port.</summary>
+    public static Task<bool> UdpPortBound(int port) =>
+        WaitFor(() => File.ReadLines("/proc/net/udp").Skip(1).Any(line => line.Trim().Split(' ')[1].EndsWith($":{port:X4}")), 10);
+
     /// <summary>Polls until the condition holds or the time is up.</summary>
     public static async Task<bool> WaitFor(Func<bool> condition, int seconds)
     {

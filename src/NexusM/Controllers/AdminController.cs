@@ -5,11 +5,12 @@ using NexusM.Services;
 namespace NexusM.Controllers;
 
 /// <summary>
-/// Admin tasks: library scans and the HTTPS certificate export.
+/// Admin tasks: library scans, anime enrichment, artist portraits and the HTTPS certificate export.
 /// </summary>
 [ApiController]
 [Route("api/admin")]
-public class AdminController(EBookScannerService eBooks, AnimeScannerService anime, ConfigService config) : ControllerBase
+public class AdminController(EBookScannerService eBooks, AnimeScannerService anime, ArtistImageService artistImages,
+    ConfigService config) : ControllerBase
 {
     [HttpPost("scan/ebooks")]
     public IActionResult StartEBooksScan()
@@ -30,6 +31,20 @@ public class AdminController(EBookScannerService eBooks, AnimeScannerService ani
 
     [HttpGet("scan/anime")]
     public AnimeScanProgress AnimeScanProgress() => anime.CurrentProgress;
+
+    [HttpPost("anime/{id:int}/enrich")]
+    public async Task<IActionResult> EnrichAnime(int id)
+    {
+        await anime.EnrichSingleAsync(id);
+        return Ok();
+    }
+
+    [HttpPost("artists/images")]
+    public IActionResult FetchArtistImages()
+    {
+        _ = artistImages.FetchAllMissingAsync();
+        return Accepted();
+    }
 
     [HttpGet("https/certificate")]
     public IActionResult ExportCertificate()
