@@ -11,10 +11,10 @@ public class Track
 {
     public int Id { get; set; }
     public string Title { get; set; } = "";
-    public string? Artist { get; set; }
-    public string? Album { get; set; }
-    public string? Genre { get; set; }
-    public string? Codec { get; set; }
+    public string Artist { get; set; } = "";
+    public string Album { get; set; } = "";
+    public string Genre { get; set; } = "";
+    public string Codec { get; set; } = "";
     public int? Year { get; set; }
     public int Bpm { get; set; }
     public int Bitrate { get; set; }

@@ -91,7 +91,8 @@ public class LibraryTests
                 new Track { Title = "Alpha", Artist = "Queen", Genre = "Rock", Year = 1975 },
                 new Track { Title = "Bravo", Artist = "Queen", Genre = "Pop", Year = 1980, LastPlayed = DateTime.UtcNow },
                 new Track { Title = "Charlie", Artist = "Abba", Genre = "Pop", Year = 1976 },
-                new Track { Title = "Delta", Artist = "Muse", Genre = "Rock", Year = 2001 });
+                new Track { Title = "Delta", Artist = "Muse", Genre = "Rock", Year = 2001 },
+                new Track { Title = "Echo" });
             db.SaveChanges();
         }
         var client = host.CreateClient();
@@ -109,7 +110,10 @@ public class LibraryTests
         object[] rockOrAbba = [new { field = "genre", @operator = "is", value = "rock" }, new { field = "artist", @operator = "is", value = "Abba" }];
         Assert.Equal(["Alpha", "Charlie", "Delta"], await Preview("any", rockOrAbba, "title", "asc", 0));
         object[] notANumber = [new { field = "year", @operator = "gt", value = "recent" }];
-        Assert.Equal(["Alpha", "Bravo", "Charlie", "Delta"], await Preview("all", notANumber, "title", "asc", 0));
+        Assert.Equal(["Alpha", "Bravo", "Charlie", "Delta", "Echo"], await Preview("all", notANumber, "title", "asc", 0));
+        // A track without tags has empty text: it never contains a value, so it passes not_contains.
+        object[] notRock = [new { field = "genre", @operator = "not_contains", value = "rock" }];
+        Assert.Equal(["Bravo", "Charlie", "Echo"], await Preview("all", notRock, "title", "asc", 0));
     }
 
     [Fact]
