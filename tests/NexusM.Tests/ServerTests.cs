@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using NexusM.Services;
 
 namespace NexusM.Tests;
@@ -68,8 +70,18 @@ public class ServerTests
         Assert.NotNull(reply);
         Assert.Contains("\r\nST: upnp:rootdevice\r\n", reply);
         Assert.Contains($"\r\nUSN: uuid:{DlnaService.Udn}::upnp:rootdevice\r\n", reply);
-        Assert.Matches(@"\r\nLOCATION: http://[\d.]+:8390/dlna/device.xml\r\n", reply);
+        var location = Regex.Match(reply, @"\r\nLOCATION: (http://[\d.]+:8390/dlna/device.xml)\r\n");
+        Assert.True(location.Success);
         Assert.Null(await ReceiveAsync(udp, 1000));
+
+        // The description at LOCATION names the same device as the USNs.
+        var description = await host.CreateClient().GetAsync(new Uri(location.Groups[1].Value).AbsolutePath);
+        Assert.Equal(HttpStatusCode.OK, description.StatusCode);
+        Assert.Equal("text/xml", description.Content.Headers.ContentType!.MediaType);
+        XNamespace upnp = "urn:schemas-upnp-org:device-1-0";
+        var device = XDocument.Parse(await description.Content.ReadAsStringAsync()).Root!.Element(upnp + "device")!;
+        Assert.Equal(("urn:schemas-upnp-org:device:MediaServer:1", $"uuid:{DlnaService.Udn}"),
+            ((string?)device.Element(upnp + "deviceType"), (string?)device.Element(upnp + "UDN")));
     }
 
     private static async Task<string?> ReceiveAsync(UdpClient udp, int timeoutMs)
