@@ -67,18 +67,15 @@ public static class SmartPlaylistEngine
 
     private static IQueryable<Track> ApplyText(IQueryable<Track> q, SmartRule r, Expression<Func<Track, string>> selector)
     {
-        var val = r.Value ?? "";
-        // The selector is compiled to a delegate, so the Where calls below hold an opaque
-        // invocation rather than a translatable member access; the string comparison depends on
-        // how the provider treats that call.
-        var fn = selector.Compile();
+        // Both sides are lower-cased, a comparison that EF Core translates to SQL.
+        var val = (r.Value ?? "").ToLowerInvariant();
         return r.Operator switch
         {
-            "contains"     => q.Where(t => fn(t).Contains(val, StringComparison.OrdinalIgnoreCase)),
-            "not_contains" => q.Where(t => !fn(t).Contains(val, StringComparison.OrdinalIgnoreCase)),
-            "is"           => q.Where(t => fn(t).Equals(val, StringComparison.OrdinalIgnoreCase)),
-            "is_not"       => q.Where(t => !fn(t).Equals(val, StringComparison.OrdinalIgnoreCase)),
-            "starts_with"  => q.Where(t => fn(t).StartsWith(val, StringComparison.OrdinalIgnoreCase)),
+            "contains"     => q.Where(On(selector, s => s.ToLower().Contains(val))),
+            "not_contains" => q.Where(On(selector, s => !s.ToLower().Contains(val))),
+            "is"           => q.Where(On(selector, s => s.ToLower() == val)),
+            "is_not"       => q.Where(On(selector, s => s.ToLower() != val)),
+            "starts_with"  => q.Where(On(selector, s => s.ToLower().StartsWith(val))),
             _              => q,
         };
     }
@@ -91,36 +88,41 @@ public static class SmartPlaylistEngine
         // Value2 is only read by "between"; if it fails to parse, v2 stays 0, so a between rule
         // then matches only values from v up to 0.
         double.TryParse(r.Value2, out var v2);
-        var fn = selector.Compile();
         return r.Operator switch
         {
-            "eq"      => q.Where(t => fn(t) == v),
-            "neq"     => q.Where(t => fn(t) != v),
-            "gt"      => q.Where(t => fn(t) > v),
-            "gte"     => q.Where(t => fn(t) >= v),
-            "lt"      => q.Where(t => fn(t) < v),
-            "lte"     => q.Where(t => fn(t) <= v),
-            "between" => q.Where(t => fn(t) >= v && fn(t) <= v2),
+            "eq"      => q.Where(On(selector, x => x == v)),
+            "neq"     => q.Where(On(selector, x => x != v)),
+            "gt"      => q.Where(On(selector, x => x > v)),
+            "gte"     => q.Where(On(selector, x => x >= v)),
+            "lt"      => q.Where(On(selector, x => x < v)),
+            "lte"     => q.Where(On(selector, x => x <= v)),
+            "between" => q.Where(On(selector, x => x >= v && x <= v2)),
             _         => q,
         };
     }
 
     private static IQueryable<Track> ApplyDays(IQueryable<Track> q, SmartRule r, Expression<Func<Track, DateTime?>> selector)
     {
-        var fn = selector.Compile();
         // "never" is checked before parsing the day count because it carries no number.
-        if (r.Operator == "never") return q.Where(t => fn(t) == null);
+        if (r.Operator == "never") return q.Where(On(selector, d => d == null));
         if (!int.TryParse(r.Value, out var days)) return q;
         // Example: days = 30 puts the threshold 30 days before now in UTC; "within_days" keeps
         // dates at or after it, "more_than_days" dates before it, and null dates pass neither.
         var threshold = DateTime.UtcNow.AddDays(-days);
         return r.Operator switch
         {
-            "within_days"   => q.Where(t => fn(t) != null && fn(t)!.Value >= threshold),
-            "more_than_days"=> q.Where(t => fn(t) != null && fn(t)!.Value < threshold),
+            "within_days"   => q.Where(On(selector, d => d != null && d.Value >= threshold)),
+            "more_than_days"=> q.Where(On(selector, d => d != null && d.Value < threshold)),
             _               => q,
         };
     }
+
+    /// <summary>
+    /// The condition applied to the selected field, as one expression the provider translates
+    /// (EF Core inlines the invoked lambda).
+    /// </summary>
+    private static Expression<Func<Track, bool>> On<T>(Expression<Func<Track, T>> selector, Expression<Func<T, bool>> condition) =>
+        Expression.Lambda<Func<Track, bool>>(Expression.Invoke(condition, selector.Body), selector.Parameters);
 
     private static IQueryable<Track> ApplySort(IQueryable<Track> q, string field, string direction)
     {

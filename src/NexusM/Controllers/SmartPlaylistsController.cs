@@ -20,8 +20,6 @@ public class SmartPlaylistsController(MusicDbContext db) : ControllerBase
         var raw = playlist.ToDictionary(kv => kv.Key,
             kv => kv.Value.ValueKind == JsonValueKind.Number ? (object)kv.Value.GetInt32() : kv.Value.ToString());
         var def = SmartPlaylistEngine.ParseDef(raw);
-        // The rules invoke compiled delegates, which EF Core cannot translate: they run in memory.
-        var tracks = await db.Tracks.ToListAsync();
-        return SmartPlaylistEngine.Apply(tracks.AsQueryable(), def).ToList();
+        return await SmartPlaylistEngine.Apply(db.Tracks, def).ToListAsync();
     }
 }
