@@ -212,8 +212,8 @@ public class AnimeScannerService
             // finds the existing row.
             var existing = await db.Videos.FirstOrDefaultAsync(v => v.FilePath.ToLower() == normalizedPath);
 
-            // Check if file is unchanged
-            if (existing != null && existing.LastModified == fileInfo.LastWriteTimeUtc)
+            // Check if file is unchanged and already stored as anime
+            if (existing != null && existing.LastModified == fileInfo.LastWriteTimeUtc && existing.MediaType == "anime")
             {
                 var thumbBase = Path.Combine(AppContext.BaseDirectory, "assets", "videothumbs");
                 // Even an unchanged file gets its thumbnail regenerated when the database has no

@@ -65,6 +65,18 @@ public class LibraryTests
             (video.MediaType, video.SeriesName, video.Episode, video.Year, video.Codec, video.Resolution));
         Assert.InRange(video.Duration, 11.5, 12.5);
         Assert.True(File.Exists(Path.Combine(TestHost.ProgramDir, "assets", "videothumbs", video.ThumbnailPath!)));
+
+        // The same file, unchanged on disk, stored as a movie by another scanner becomes anime again.
+        using (var scope = host.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<VideosDbContext>();
+            var row = db.Videos.Single();
+            (row.MediaType, row.TmdbId, row.MetadataFetched) = ("movie", "77", true);
+            db.SaveChanges();
+        }
+        await Scan(host, "anime");
+        video = Assert.Single(Query<VideosDbContext, Video>(host, db => db.Videos));
+        Assert.Equal(("anime", null, false), (video.MediaType, video.TmdbId, video.MetadataFetched));
     }
 
     [Theory]
