@@ -369,9 +369,10 @@ public class AnimeScannerService
                 {
                     await db.SaveChangesAsync();
                 }
-                catch (DbUpdateException)
+                catch (DbUpdateException ex) when (ex.InnerException is Microsoft.Data.Sqlite.SqliteException { SqliteExtendedErrorCode: 2067 })
                 {
-                    // Duplicate FilePath — another concurrent scan already inserted this file
+                    // Duplicate FilePath (UNIQUE violation) — another concurrent scan already inserted
+                    // this file. Any other failure reaches the outer catch and counts as an error.
                     _logger.LogDebug("Skipping duplicate anime file: {File}", filePath);
                     return;
                 }

@@ -305,9 +305,10 @@ namespace NexusM.Services
                     {
                         await db.SaveChangesAsync();
                     }
-                    catch (DbUpdateException)
+                    catch (DbUpdateException ex) when (ex.InnerException is Microsoft.Data.Sqlite.SqliteException { SqliteExtendedErrorCode: 2067 })
                     {
-                        // Concurrent duplicate insert — another file with same path was saved first
+                        // Concurrent duplicate insert (UNIQUE violation) — another file with same path
+                        // was saved first. Any other failure reaches the outer catch and counts as an error.
                         _logger.LogDebug("Skipping duplicate eBook: {File}", filePath);
                         // Returning here skips the cover and the new-book count, so a book that
                         // lost the race is not counted twice.
