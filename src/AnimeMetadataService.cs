@@ -58,10 +58,10 @@ namespace NexusM.Services
         {
             if (_seriesCache.TryGetValue(seriesName, out var cached)) return cached;
             var result = await SearchAnimeAsync(seriesName);
-            // A failed lookup stores null (the ! only silences the compiler), so a series that
-            // found nothing is not searched again until ClearCache runs. The dictionary is not
-            // thread-safe, so concurrent enrich calls on one instance can race here.
-            _seriesCache[seriesName] = result!;
+            // Only a found series is stored, so a lookup that failed or found nothing is tried again
+            // on the next call. The dictionary is not thread-safe, so concurrent enrich calls on one
+            // instance can race here.
+            if (result != null) _seriesCache[seriesName] = result;
             return result;
         }
 
@@ -277,7 +277,7 @@ namespace NexusM.Services
         }
 
         /// <summary>
-        /// Also forgets cached null results, so series that failed before are searched again.
+        /// Forgets every cached series, so the next lookups fetch fresh results.
         /// </summary>
         public void ClearCache() { _seriesCache.Clear(); }
     }

@@ -131,6 +131,12 @@ public class OutsideServiceTests
             (video.Overview, video.Genre, video.Rating, video.PosterPath, video.Cast, video.CastJson, video.MetadataFetched) = ("", "", 0, null, "", null, false);
             db.SaveChanges();
         }
+        // A scan while Jikan answers only errors leaves the video bare; enriching it by id once Jikan is back fetches it.
+        var metadata = host.Services.GetRequiredService<ConfigService>().Config.Metadata;
+        (var jikan, metadata.JikanApiUrl) = (metadata.JikanApiUrl, StandInUrl.Value + "/down");
+        await LibraryTests.Scan(host, "anime");
+        Assert.False(LibraryTests.Query<VideosDbContext, Video>(host, db => db.Videos).Single().MetadataFetched);
+        metadata.JikanApiUrl = jikan;
         var id = LibraryTests.Query<VideosDbContext, Video>(host, db => db.Videos).Single().Id;
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"/api/admin/anime/{id}/enrich", null)).StatusCode);
         AssertEnriched(LibraryTests.Query<VideosDbContext, Video>(host, db => db.Videos).Single());
