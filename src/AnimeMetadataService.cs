@@ -67,20 +67,20 @@ namespace NexusM.Services
 
         /// <summary>
         /// Search for anime by name. Returns the best match metadata or null.
-        /// Endpoint: GET /anime?q={query}&limit=5&type=tv
+        /// Endpoint: GET /anime?q={query}&limit=5
         /// </summary>
         public async Task<AnimeMetadataResult?> SearchAnimeAsync(string name)
         {
             try
             {
                 var encody = Uri.EscapeDataString(name);
-                var url = $"{BaseUrl}/anime?q={encody}&limit=5&type=tv";
+                var url = $"{BaseUrl}/anime?q={encody}&limit=5";
                 var json = await FetchJsonAsync(url);
                 if (json == null) return null;
 
                 var response = JsonSerializer.Deserialize<JikanResponse<List<JikanAnimeEntry>>>(json);
                 // Only the first of up to five hits is used, so the best match is whatever the API
-                // ranks first. Films are excluded by type=tv.
+                // ranks first, series and films alike.
                 var entry = response?.Data?.FirstOrDefault();
                 if (entry == null) return null;
 

@@ -119,6 +119,7 @@ public class OutsideServiceTests
             foreach (var file in anime.Characters.Select(c => c.LocalPhoto).Append(anime.PosterFilename))
                 Assert.True(File.Exists(Path.Combine(TestHost.ProgramDir, "assets", "videometa", file!)), file);
         }
+        Assert.Equal(442, (await client.GetFromJsonAsync<AnimeMetadataResult>("/api/anime/search?name=ninja clash"))!.MalId);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/anime/search?name=nothing-like-this")).StatusCode);
 
         await LibraryTests.Scan(host, "anime");
