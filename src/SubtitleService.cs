@@ -80,7 +80,7 @@ namespace NexusM.Services
 
         // ══════════════════════════════════════════════════════════════════
         // PUBLIC: Download and convert subtitle to VTT, cache locally
-        // Returns served URL path e.g. "/subtitle/{videoId}/{lang}.vtt"
+        // Returns served URL path e.g. "/subtitle/{videoId}/{lang}_{os|sdl}_{fileId}.vtt"
         // ══════════════════════════════════════════════════════════════════
         public async Task<string?> DownloadAsync(int videoId, string provider, string fileId, string language)
         {
@@ -94,15 +94,17 @@ namespace NexusM.Services
             // Any provider other than "opensubtitles" is tagged "sdl", but only "subdl" is
             // downloaded; other values get null content and return before anything is written.
             var tag      = provider == "opensubtitles" ? "os" : "sdl";
-            var vttPath  = Path.Combine(dir, $"{safeLang}_{tag}.vtt");
+            // The file id keeps the same characters as the language, so each chosen file gets its
+            // own name; for example "/subtitle/123-456.zip" becomes "subtitle123-456zip".
+            var safeId   = Regex.Replace(fileId, @"[^a-zA-Z0-9\-]", "");
+            var vttPath  = Path.Combine(dir, $"{safeLang}_{tag}_{safeId}.vtt");
 
-            // The cache key is language plus provider, not fileId, so a second download with a
-            // different fileId for the same video, language and provider returns the file already
-            // cached.
+            // The cache key is language, provider and fileId, so only a repeated download of the
+            // same file returns the file already cached.
             if (File.Exists(vttPath))
             {
                 _logger.LogDebug("Returning cached subtitle: {Path}", vttPath);
-                return $"/subtitle/{videoId}/{safeLang}_{tag}.vtt";
+                return $"/subtitle/{videoId}/{safeLang}_{tag}_{safeId}.vtt";
             }
 
             string? srtContent = null;
@@ -128,7 +130,7 @@ namespace NexusM.Services
             await File.WriteAllTextAsync(vttPath, vttContent, Encoding.UTF8);
 
             _logger.LogInformation("Subtitle cached: {Path}", vttPath);
-            return $"/subtitle/{videoId}/{safeLang}_{tag}.vtt";
+            return $"/subtitle/{videoId}/{safeLang}_{tag}_{safeId}.vtt";
         }
 
         // ══════════════════════════════════════════════════════════════════

@@ -95,9 +95,12 @@ public class OutsideServiceTests
             Assert.StartsWith("WEBVTT", vtt);
             Assert.Contains("00:00:01.000 --> 00:00:03.500", vtt);
 
-            // The file is cached: a second download answers the same URL without asking the provider.
-            var again = await (await Download(1, provider, "404404")).Content.ReadFromJsonAsync<JsonElement>();
-            Assert.Equal(url, again.GetProperty("url").GetString());
+            // Another English file for the same video is downloaded and cached under its own name.
+            var other = found.First(s => s.Provider == provider && s.FileId != fileId).FileId;
+            var otherUrl = (await (await Download(1, provider, other)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("url").GetString();
+            Assert.NotEqual(url, otherUrl);
+            Assert.Contains("[phone rings] Wake up, Neo.", await client.GetStringAsync(otherUrl));
+            Assert.DoesNotContain("[phone rings]", await client.GetStringAsync(url));
         }
 
         var otherHost = StandInUrl.Value.Replace("127.0.0.1", "localhost") + "/subdl-dl/subtitle/5001.zip";
