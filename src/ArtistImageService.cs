@@ -21,10 +21,10 @@ public class ArtistImageService
     private readonly string                             _singersDir;
 
     // Single-flight guard: only one FetchAllMissingAsync batch runs at a time.
-    // Volatile so the check is visible across threads without a lock.
-    private volatile bool _fetchInProgress;
+    // Moves from 0 to 1 atomically, so two callers at once cannot both start a batch.
+    private int _fetchInProgress;
 
-    public bool IsFetchInProgress => _fetchInProgress;
+    public bool IsFetchInProgress => _fetchInProgress == 1;
 
     // Serialises outgoing Deezer requests.
     private readonly SemaphoreSlim _rateLimiter = new SemaphoreSlim(1, 1);
@@ -138,18 +138,17 @@ public class ArtistImageService
     /// Background batch: fetch portraits for all artists currently missing ImagePath.
     /// Fires and forgets — logs progress, never throws.
     ///
-    /// Single-flight: if a batch is already running (_fetchInProgress == true), this
+    /// Single-flight: if a batch is already running (_fetchInProgress == 1), this
     /// call returns immediately rather than queuing a second competing pass.
     /// </summary>
     public async Task FetchAllMissingAsync()
     {
         // Single-flight guard — only one batch at a time.
-        if (_fetchInProgress)
+        if (Interlocked.CompareExchange(ref _fetchInProgress, 1, 0) != 0)
         {
             _logger.LogDebug("FetchAllMissingAsync: batch already in progress, skipping duplicate");
             return;
         }
-        _fetchInProgress = true;
 
         try
         {
@@ -191,7 +190,7 @@ public class ArtistImageService
         {
             // This resets in finally so that a later call can start a new batch even after an
             // error.
-            _fetchInProgress = false;
+            Interlocked.Exchange(ref _fetchInProgress, 0);
         }
     }
 }
