@@ -247,8 +247,8 @@ public class NewReleasesService
         var providerSem = new SemaphoreSlim(5, 5);
         var providerMap = new System.Collections.Concurrent.ConcurrentDictionary<int, List<ProviderDef>>();
         // Provider data is listed per region, so "ALL" or an empty country falls back to US
-        // listings.
-        var providerCountry = country is null or "" or "ALL" ? "US" : country;
+        // listings. Region keys are upper case, so "us" finds the "US" listings.
+        var providerCountry = country is null or "" or "ALL" ? "US" : country.ToUpperInvariant();
 
         // At most five provider lookups run at once, whatever the number of titles (up to two TMDB
         // pages' worth).
