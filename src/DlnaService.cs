@@ -145,9 +145,10 @@ namespace NexusM.Services
             for (int i = 0; i < 3; i++)
             {
                 // The first alive burst is sent three times, 200 ms apart, because UDP multicast
-                // may drop packets.
+                // may drop packets. The pause ignores shutdown, so a stop during the burst still
+                // reaches the byebye and the socket's disposal below.
                 await SendAliveAsync(udpSocket, location).ConfigureAwait(false);
-                if (i < 2) await Task.Delay(200, stoppingToken).ConfigureAwait(false);
+                if (i < 2) await Task.Delay(200).ConfigureAwait(false);
             }
 
             // Schedule re-announcements every 15 minutes
