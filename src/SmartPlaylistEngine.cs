@@ -139,7 +139,7 @@ public static class SmartPlaylistEngine
             "date_added"   => asc ? q.OrderBy(t => t.DateAdded)    : q.OrderByDescending(t => t.DateAdded),
             "last_played"  => asc ? q.OrderBy(t => t.LastPlayed)   : q.OrderByDescending(t => t.LastPlayed),
             "duration"     => asc ? q.OrderBy(t => t.Duration)     : q.OrderByDescending(t => t.Duration),
-            "random"       => q.OrderBy(_ => Guid.NewGuid()),
+            "random"       => q.OrderBy(_ => EF.Functions.Random()),
             _              => asc ? q.OrderBy(t => t.Title)        : q.OrderByDescending(t => t.Title),
         };
     }

@@ -126,6 +126,7 @@ public class LibraryTests
         // A track without tags has empty text: it never contains a value, so it passes not_contains.
         object[] notRock = [new { field = "genre", @operator = "not_contains", value = "rock" }];
         Assert.Equal(["Bravo", "Charlie", "Echo"], await Preview("all", notRock, "title", "asc", 0));
+        Assert.Equal(["Bravo", "Charlie", "Echo"], (await Preview("all", notRock, "random", "asc", 0)).Order());
     }
 
     [Fact]
