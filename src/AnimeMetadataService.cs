@@ -73,8 +73,8 @@ namespace NexusM.Services
         {
             try
             {
-                var encody = Uri.EscapeDataString(name);
-                var url = $"{BaseUrl}/anime?q={encody}&limit=5";
+                var encodedName = Uri.EscapeDataString(name);
+                var url = $"{BaseUrl}/anime?q={encodedName}&limit=5";
                 var json = await FetchJsonAsync(url);
                 if (json == null) return null;
 

@@ -86,7 +86,7 @@ public class NewReleasesService
         // ahead. Both use UTC dates.
         var today = DateTime.UtcNow.Date;
         var dateFrom = today.AddDays(-90).ToString("yyyy-MM-dd");
-        var today2 = today.ToString("yyyy-MM-dd");
+        var todayDate = today.ToString("yyyy-MM-dd");
         var futureDate = today.AddDays(90).ToString("yyyy-MM-dd");
 
         var isUpcoming = mode == "upcoming";
@@ -113,13 +113,13 @@ public class NewReleasesService
         {
             if (isTV)
             {
-                p["first_air_date.gte"] = today2;
+                p["first_air_date.gte"] = todayDate;
                 p["first_air_date.lte"] = futureDate;
                 p["sort_by"] = "first_air_date.asc";
             }
             else
             {
-                p["primary_release_date.gte"] = today2;
+                p["primary_release_date.gte"] = todayDate;
                 p["primary_release_date.lte"] = futureDate;
                 p["sort_by"] = "primary_release_date.asc";
             }
@@ -129,13 +129,13 @@ public class NewReleasesService
             if (isTV)
             {
                 p["first_air_date.gte"] = dateFrom;
-                p["first_air_date.lte"] = today2;
+                p["first_air_date.lte"] = todayDate;
                 p["sort_by"] = "popularity.desc";
             }
             else
             {
                 p["primary_release_date.gte"] = dateFrom;
-                p["primary_release_date.lte"] = today2;
+                p["primary_release_date.lte"] = todayDate;
                 p["sort_by"] = "popularity.desc";
             }
         }
