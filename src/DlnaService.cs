@@ -21,8 +21,7 @@ namespace NexusM.Services
         private static readonly string _udn    = BuildUdn();
 
         /// <summary>
-        /// Standard SSDP port and IPv4 multicast group; both are also written literally into the
-        /// NOTIFY HOST header and must stay in step.
+        /// Standard SSDP port and IPv4 multicast group; the NOTIFY HOST header is built from both.
         /// </summary>
         private const int SsdpPort             = 1900;
         private static readonly IPAddress MulticastAddress = IPAddress.Parse("239.255.255.250");
@@ -94,12 +93,11 @@ namespace NexusM.Services
 
             int    serverPort = _config.Config.Server.ServerPort;
             string localIp    = GetLocalIpAddress();
-            string udn        = _udn;
             // The description URL always uses plain HTTP on ServerPort, even when HTTPS is
             // enabled.
             string location   = $"http://{localIp}:{serverPort}/dlna/device.xml";
 
-            _logger.LogInformation("DLNA SSDP starting. UDN={Udn} Location={Location}", udn, location);
+            _logger.LogInformation("DLNA SSDP starting. UDN={Udn} Location={Location}", _udn, location);
 
             // Build SSDP multicast socket
             Socket? udpSocket = null;
@@ -261,7 +259,7 @@ namespace NexusM.Services
             {
                 string msg =
                     $"NOTIFY * HTTP/1.1\r\n" +
-                    $"HOST: 239.255.255.250:1900\r\n" +
+                    $"HOST: {MulticastAddress}:{SsdpPort}\r\n" +
                     $"CACHE-CONTROL: max-age=1800\r\n" +
                     $"LOCATION: {location}\r\n" +
                     $"NT: {nt}\r\n" +
@@ -312,7 +310,7 @@ namespace NexusM.Services
                 var received = await socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), ct);
                 return (received.ReceivedBytes, received.RemoteEndPoint as IPEndPoint);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException) { return (-1, (IPEndPoint?)null); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { return (-1, null); }
         }
     }
 }
