@@ -1,24 +1,4 @@
-using System;
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Claims;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.AspNetCore.Authentication.Cookies;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Server.Kestrel.Core;
-using Microsoft.EntityFrameworkCore;
-using VersOne.Epub;
-using SharpCompress.Archives;
-using PDFtoImage;
-using System.Security.Principal;
-using System.Management;
-using Microsoft.Win32;
-using PdfSharpCore.Pdf.IO;
-using System.ComponentModel.DataAnnotations;
-using Microsoft.Data.Sqlite;
 
 namespace NexusM.Services
 {
